@@ -1,0 +1,9 @@
+using Newtonsoft.Json;
+
+namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
+{
+    internal class HidErrorResponse
+    {
+        [JsonProperty("detail")] public string Detail { get; set; }
+    }
+}
