@@ -28,7 +28,7 @@ class Origo
     readonly Dictionary<long, Credential> credentials = new();
     readonly Dictionary<long, string> callbacks = new();
     long lastId = 100000;
-    string location; // {scheme}://{host}/customer/{customerId}/ of the request being answered
+    string location; // {scheme}://{host}/customer/{customerId}/ as the request being answered reached this service
 
     public Origo(OrigoSettings settings, ILogger logger)
     {
@@ -39,6 +39,7 @@ class Origo
     /// <summary>The refusal of a customer route without a token this service issued, or for another customer; else null.</summary>
     public IResult Admit(HttpRequest request)
     {
+        location = $"{request.Scheme}://{request.Host}/customer/{settings.Customer.Id}/";
         if (!request.Path.StartsWithSegments("/customer", out var rest))
             return null;
         var authorization = request.Headers.Authorization.ToString();
@@ -47,7 +48,6 @@ class Origo
         var customerId = rest.Value.Trim('/').Split('/')[0];
         if (customerId != settings.Customer.Id)
             return NotFound("Customer", customerId);
-        location = $"{request.Scheme}://{request.Host}/customer/{customerId}/";
         return null;
     }
 
