@@ -86,7 +86,7 @@ namespace Lantedor.AccessControl.MobileCredential.Common.Tests
             Assert.Equal(new[] { first.Id, second.Id }, await client.GetMobileIdsByPartNumber(PartNumberId, None));
             Assert.Equal(new[] { second.Id }, await client.GetActiveMobileIds(10, PartNumberId, None));
             Assert.Equal(new[] { first.Id }, await client.GetRevokedMobileIds(10, PartNumberId, None));
-            Assert.Single(await client.GetRevokedMobileIds(1, PartNumberId, None));
+            Assert.Single(await client.GetAllMobileIds(1, PartNumberId, None)); // count bounds the search
             var all = await client.GetAllMobileIds(10, PartNumberId, None);
             Assert.Equal(new[] { (56L, MobileCredentialStatus_REVOKED), (57L, MobileCredentialStatus_ISSUED) }, all.Select(c => (c.CardNumber, c.Status)));
         }
