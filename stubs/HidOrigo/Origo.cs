@@ -71,7 +71,7 @@ class Origo
         var device = new Device { Id = ++lastId, UserId = invitation.UserId, Status = MobileDeviceStatus_ACTIVE, ApplicationVersion = "1.0" };
         devices[device.Id] = device;
         invitation.Status = MobileInvitationStatus_ACKNOWLEDGED;
-        foreach (var credential in credentials.Values.Where(c => c.UserId == device.UserId && c.DeviceId is null))
+        foreach (var credential in WaitingForDevice(device.UserId))
         {
             credential.DeviceId = device.Id;
             credential.Status = MobileCredentialStatus_ISSUED;
@@ -167,7 +167,7 @@ class Origo
         return Json(new JsonObject
         {
             [InvitationSchema] = new JsonArray(InvitationJson(invitation)),
-            [CredentialSchema] = Array(credentials.Values.Where(c => c.UserId == invitation.UserId && c.DeviceId is null).Select(CredentialJson))
+            [CredentialSchema] = Array(WaitingForDevice(invitation.UserId).Select(CredentialJson))
         });
     }
 
@@ -294,6 +294,9 @@ class Origo
         return credential;
     }
 
+    /// <summary>The user's credentials not yet on a device.</summary>
+    IEnumerable<Credential> WaitingForDevice(long userId) => credentials.Values.Where(c => c.UserId == userId && c.DeviceId is null);
+
     void Mail(Invitation invitation) =>
         logger.LogInformation("Invitation e-mail with code {Code} sent to {Emails}", invitation.Code, string.Join(", ", users[invitation.UserId].Emails));
 
@@ -312,7 +315,7 @@ class Origo
         ["status"] = user.Status,
         [InvitationSchema] = Array(invitations.Values.Where(i => i.UserId == user.Id).Select(InvitationJson)),
         [DeviceSchema] = Array(devices.Values.Where(d => d.UserId == user.Id).Select(DeviceJson)),
-        [CredentialSchema] = Array(credentials.Values.Where(c => c.UserId == user.Id && c.DeviceId is null).Select(CredentialJson))
+        [CredentialSchema] = Array(WaitingForDevice(user.Id).Select(CredentialJson))
     }, "PACSUser", $"users/{user.Id}");
 
     JsonObject InvitationJson(Invitation invitation) => Meta(new JsonObject
