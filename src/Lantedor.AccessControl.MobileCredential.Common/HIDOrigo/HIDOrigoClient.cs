@@ -21,6 +21,7 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
         private readonly HidOrigoConfiguration Configuration;
 
         private volatile bool m_isDisposed;
+        private volatile AuthenticationHeaderValue m_authorization;
         private DateTime TokenExpiryDate { get; set; }
         private string CustomerId { get; set; }
         private string ClientId { get; set; }
@@ -43,7 +44,7 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
             ClientId = clientId;
             ClientSecret = clientSecret;
             Configuration = configuration;
-            Client = new HttpClient();
+            Client = new HttpClient(new AuthorizationHandler(this));
             var timeout = 180d;
             if (Configuration != null)
             {
@@ -136,8 +137,7 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
                 AuthenticationToken result = JsonConvert.DeserializeObject<AuthenticationToken>(await GetOrigoResponseStringContent(resp));
 
-                Client.DefaultRequestHeaders.Remove("Authorization");
-                Client.DefaultRequestHeaders.Add("Authorization", result.TokenType + " " + result.AccesToken);
+                m_authorization = AuthenticationHeaderValue.Parse(result.TokenType + " " + result.AccesToken);
 
                 var tokenTimeout = 300.00d;
                 if (Configuration != null)
@@ -196,7 +196,7 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Select(x => x.Substring(x.LastIndexOf("/") + 1));
 
-            if (!users.Any())
+            if (users == null || !users.Any())
             {
                 return Enumerable.Empty<MobileUser>();
             }
@@ -565,7 +565,7 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
             var mobileCredentials = new List<Common.Interfaces.MobileCredential>();
 
-            if ((resources as JArray).Count > 0)
+            if ((resources as JArray)?.Count > 0)
             {
                 foreach (var mobileIdRecord in resources)
                 {
@@ -1111,6 +1111,25 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
             }
 
             return responseString;
+        }
+
+        /// <summary>
+        /// Puts the current token on each request, so that renewing it never changes headers that a send is reading.
+        /// </summary>
+        private class AuthorizationHandler : DelegatingHandler
+        {
+            private readonly HIDOrigoClient m_client;
+
+            public AuthorizationHandler(HIDOrigoClient client) : base(new HttpClientHandler())
+            {
+                m_client = client;
+            }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                request.Headers.Authorization = m_client.m_authorization;
+                return base.SendAsync(request, cancellationToken);
+            }
         }
     }
 }
