@@ -137,7 +137,7 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
                 AuthenticationToken result = JsonConvert.DeserializeObject<AuthenticationToken>(await GetOrigoResponseStringContent(resp));
 
-                m_authorization = AuthenticationHeaderValue.Parse(result.TokenType + " " + result.AccesToken);
+                m_authorization = AuthenticationHeaderValue.Parse(result.TokenType + " " + result.AccessToken);
 
                 var tokenTimeout = 300.00d;
                 if (Configuration != null)
