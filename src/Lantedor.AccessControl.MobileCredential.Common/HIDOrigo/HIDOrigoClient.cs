@@ -190,9 +190,9 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
             HttpResponseMessage response = await Client.PostAsync(CustomerId + "/users/.search", content, cancellationToken);
             string responseString = await GetOrigoResponseStringContent(response);
-            HidMobileListResponse origoUserListResonse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
+            HidMobileListResponse origoUserListResponse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
 
-            var users = origoUserListResonse.Resources?.Select(x => x.Data?.Location)?
+            var users = origoUserListResponse.Resources?.Select(x => x.Data?.Location)?
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Select(x => x.Substring(x.LastIndexOf("/") + 1));
 
@@ -217,9 +217,9 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
             HttpResponseMessage response = await Client.PostAsync(CustomerId + "/users/.search", content, cancellationToken);
             string responseString = await GetOrigoResponseStringContent(response);
-            HidMobileListResponse origoUserListResonse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
+            HidMobileListResponse origoUserListResponse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
 
-            var userIds = origoUserListResonse.Resources?.Select(x => x.Data?.Location)?
+            var userIds = origoUserListResponse.Resources?.Select(x => x.Data?.Location)?
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Select(x => x.Substring(x.LastIndexOf("/") + 1));
 
@@ -237,9 +237,9 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
             HttpResponseMessage response = await Client.GetAsync(CustomerId + "/users", cancellationToken);
             string responseString = await GetOrigoResponseStringContent(response);
-            HidMobileListResponse origoUserListResonse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
+            HidMobileListResponse origoUserListResponse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
 
-            var userIds = origoUserListResonse.Resources?.Select(x => x.Data?.Location)?
+            var userIds = origoUserListResponse.Resources?.Select(x => x.Data?.Location)?
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Select(x => x.Substring(x.LastIndexOf("/") + 1));
 
@@ -407,9 +407,9 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
             HttpResponseMessage response = await Client.GetAsync(CustomerId + "/users/" + userId + "/credential-container", cancellationToken);
             string responseString = await GetOrigoResponseStringContent(response);
-            HidMobileListResponse origoUserListResonse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
+            HidMobileListResponse origoUserListResponse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
 
-            var deviceIds = origoUserListResonse.Resources?.Select(x => x.Data?.Location)?
+            var deviceIds = origoUserListResponse.Resources?.Select(x => x.Data?.Location)?
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Select(x => x.Substring(x.LastIndexOf("/") + 1));
 
@@ -484,9 +484,9 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
             HttpResponseMessage response = await Client.GetAsync(CustomerId + "/credential-container/" + deviceId + "/credential", cancellationToken);
             string responseString = await GetOrigoResponseStringContent(response);
-            HidMobileListResponse origoMobileIDListResonse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
+            HidMobileListResponse origoMobileIDListResponse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
 
-            var mobileIDs = origoMobileIDListResonse.Resources?.Select(x => x.Data?.Location)?
+            var mobileIDs = origoMobileIDListResponse.Resources?.Select(x => x.Data?.Location)?
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Select(x => x.Substring(x.LastIndexOf("/") + 1));
 
@@ -499,9 +499,9 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
             HttpResponseMessage response = await Client.GetAsync(CustomerId + "/part-number/" + partNumber + "/credential", cancellationToken);
             string responseString = await GetOrigoResponseStringContent(response);
-            HidMobileListResponse origoMobileIDListResonse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
+            HidMobileListResponse origoMobileIDListResponse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
 
-            var mobileIDs = origoMobileIDListResonse.Resources?.Select(x => x.Data?.Location)?
+            var mobileIDs = origoMobileIDListResponse.Resources?.Select(x => x.Data?.Location)?
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Select(x => x.Substring(x.LastIndexOf("/") + 1));
 
@@ -524,9 +524,9 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
             HttpResponseMessage response = await Client.PostAsync(CustomerId + "/part-number/" + partNumberId + "/credential/.search", content, cancellationToken);
             string responseString = await GetOrigoResponseStringContent(response);
-            HidMobileListResponse origoMobileListResonse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
+            HidMobileListResponse origoMobileListResponse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
 
-            var mobileIDs = origoMobileListResonse.Resources?.Select(x => x.Data?.Location)?
+            var mobileIDs = origoMobileListResponse.Resources?.Select(x => x.Data?.Location)?
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Select(x => x.Substring(x.LastIndexOf("/") + 1));
 
@@ -542,9 +542,9 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
             HttpResponseMessage response = await Client.PostAsync(CustomerId + "/part-number/" + partNumberId + "/credential/.search", content, cancellationToken);
             string responseString = await GetOrigoResponseStringContent(response);
-            HidMobileListResponse origoMobileListResonse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
+            HidMobileListResponse origoMobileListResponse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
 
-            var mobileIDs = origoMobileListResonse.Resources?.Select(x => x.Data?.Location)?
+            var mobileIDs = origoMobileListResponse.Resources?.Select(x => x.Data?.Location)?
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Select(x => x.Substring(x.LastIndexOf("/") + 1));
 
@@ -593,9 +593,9 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
 
             HttpResponseMessage response = await Client.GetAsync(CustomerId + "/part-number", cancellationToken);
             string responseString = await GetOrigoResponseStringContent(response);
-            HidMobileListResponse origoPartNumberListResonse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
+            HidMobileListResponse origoPartNumberListResponse = JsonConvert.DeserializeObject<HidMobileListResponse>(responseString);
 
-            var partNumbers = origoPartNumberListResonse.Resources?.Select(x => x.Data?.Location)?
+            var partNumbers = origoPartNumberListResponse.Resources?.Select(x => x.Data?.Location)?
                 .Where(x => !string.IsNullOrEmpty(x))
                 .Select(x => x.Substring(x.LastIndexOf("/") + 1));
 
@@ -689,9 +689,9 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
             string responseString = await GetOrigoResponseStringContent(response);
             var jsonObject = JObject.Parse(responseString);
 
-            var liste = jsonObject.Descendants().Where(t => t.Type == JTokenType.Property && ((JProperty)t).Name == "callbackUrl").Select(p => ((JProperty)p).Value);
+            var callbackUrls = jsonObject.Descendants().OfType<JProperty>().Where(p => p.Name == "callbackUrl").Select(p => p.Value);
 
-            return liste.FirstOrDefault().ToString();
+            return callbackUrls.FirstOrDefault().ToString();
         }
         
         /// <summary>
