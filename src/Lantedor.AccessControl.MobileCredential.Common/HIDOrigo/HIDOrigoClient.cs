@@ -629,7 +629,7 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
         {
             Ready.Wait(cancellationToken);
 
-            HttpResponseMessage response = await Client.GetAsync((CustomerId ?? ""), cancellationToken);
+            HttpResponseMessage response = await Client.GetAsync(CustomerId ?? "", cancellationToken);
 
             HidCustomer origoCustomer = JsonConvert.DeserializeObject<HidCustomer>(await GetOrigoResponseStringContent(response));
 
@@ -960,14 +960,14 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
             return mainJobject.ToString();
         }
 
-        private Common.Interfaces.MobileUser GetMobileUser(HidMobileUser hidUser)
+        private MobileUser GetMobileUser(HidMobileUser hidUser)
         {
             if (hidUser is null)
             {
                 return null;
             }
 
-            return new Common.Interfaces.MobileUser()
+            return new MobileUser()
             {
                 Id = hidUser.Id,
                 Status = hidUser.Status,
@@ -981,14 +981,14 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
             };
         }
 
-        private Common.Interfaces.MobileDevice GetMobileDevice(HidMobileDevice hidDevice)
+        private MobileDevice GetMobileDevice(HidMobileDevice hidDevice)
         {
             if (hidDevice is null)
             {
                 return null;
             }
 
-            return new Common.Interfaces.MobileDevice()
+            return new MobileDevice()
             {
                 Id = hidDevice.Id,
                 Status = hidDevice.Status,
@@ -997,14 +997,14 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
             };
         }
 
-        private Common.Interfaces.MobileInvitation GetMobileInvitation(HidMobileInvitation hidInvitation)
+        private MobileInvitation GetMobileInvitation(HidMobileInvitation hidInvitation)
         {
             if (hidInvitation is null)
             {
                 return null;
             }
 
-            return new Common.Interfaces.MobileInvitation()
+            return new MobileInvitation()
             {
                 Id = hidInvitation.Id,
                 Status = hidInvitation.Status,
@@ -1032,14 +1032,14 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
             };
         }
 
-        private Common.Interfaces.PartNumber GetPartNumber(HidPartNumber hidPartNumber)
+        private PartNumber GetPartNumber(HidPartNumber hidPartNumber)
         {
             if (hidPartNumber is null)
             {
                 return null;
             }
 
-            return new Common.Interfaces.PartNumber()
+            return new PartNumber()
             {
                 Id = hidPartNumber.Id,
                 FriendlyName = hidPartNumber.FriendlyName,
@@ -1050,14 +1050,14 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
             };
         }
 
-        private Common.Interfaces.CustomerInfo GetCustomerInfo(HidCustomer hidCustomer)
+        private CustomerInfo GetCustomerInfo(HidCustomer hidCustomer)
         {
             if (hidCustomer is null)
             {
                 return null;
             }
 
-            return new Common.Interfaces.CustomerInfo()
+            return new CustomerInfo()
             {
                 Id = hidCustomer.Id,
                 Name = hidCustomer.Name,
@@ -1069,14 +1069,14 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
             };
         }
 
-        private Common.Interfaces.LicenseInfo GetLicenseInfo(HidLicenseInfo hidLicense)
+        private LicenseInfo GetLicenseInfo(HidLicenseInfo hidLicense)
         {
             if (hidLicense is null)
             {
                 return null;
             }
 
-            return new Common.Interfaces.LicenseInfo()
+            return new LicenseInfo()
             {
                 Name = hidLicense.Name,
                 AvailableQuantity = hidLicense.AvailableQuantity,
