@@ -519,7 +519,7 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
         {
             Ready.Wait(cancellationToken);
 
-            StringContent content = new StringContent(ConstructMobileIdSearchJson(maxCount, "ISSUED"));
+            StringContent content = new StringContent(ConstructMobileIdSearchJson(maxCount, HIDOrigoClientProvider.MobileCredentialStatus_ISSUED));
             content.Headers.ContentType = new MediaTypeWithQualityHeaderValue(Configuration.ContentType);
 
             HttpResponseMessage response = await Client.PostAsync(CustomerId + "/part-number/" + partNumberId + "/credential/.search", content, cancellationToken);
@@ -537,7 +537,7 @@ namespace Lantedor.AccessControl.MobileCredential.Common.HIDOrigo
         {
             Ready.Wait(cancellationToken);
 
-            StringContent content = new StringContent(ConstructMobileIdSearchJson(maxCount, "REVOKED"));
+            StringContent content = new StringContent(ConstructMobileIdSearchJson(maxCount, HIDOrigoClientProvider.MobileCredentialStatus_REVOKED));
             content.Headers.ContentType = new MediaTypeWithQualityHeaderValue(Configuration.ContentType);
 
             HttpResponseMessage response = await Client.PostAsync(CustomerId + "/part-number/" + partNumberId + "/credential/.search", content, cancellationToken);
